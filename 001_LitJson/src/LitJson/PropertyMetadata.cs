@@ -1,0 +1,25 @@
+#region Header
+/**
+ * PropertyMetadata.cs
+ *   Stores information about a property.
+ **/
+#endregion
+
+
+
+using System;
+using System.Reflection;
+
+namespace LitJson
+{
+	/// <summary>
+	/// Describes one mapped member. IsField says whether Info is a field or a property, and Type
+	/// holds that member's type.
+	/// </summary>
+	internal struct PropertyMetadata
+	{
+		public MemberInfo Info;
+		public bool       IsField;
+		public Type       Type;
+	}
+}

@@ -1,0 +1,19 @@
+using System.Windows.Forms;
+using System.Drawing;
+using JumpWinClient.Properties;
+
+namespace JumpWinClient.CustomControls
+{
+    class ImageButton : Button
+    {
+        /// <summary>
+        /// The delete image is stretched to the full size, and without a base call no standard
+        /// border or text is drawn.
+        /// </summary>
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            // Draw button during OnPaint
+            e.Graphics.DrawImage(Resources.button_delete,0,0,this.Width,this.Height);
+        }
+    }
+}
