@@ -228,7 +228,10 @@ namespace JumpWizard.Pages
             
             webClient.DownloadFileCompleted += delegate(object o, AsyncCompletedEventArgs e)
             {
-                if (e.Cancelled || e.Error != null)
+                // A download is cancelled only as the wizard closes, so the page may be gone.
+                if (e.Cancelled)
+                    return;
+                if (e.Error != null)
                 {
                     MethodInvoker mi = new MethodInvoker(delegate() { OnDownloadComplete(e, metaPath); });
                     this.BeginInvoke(mi);
@@ -248,7 +251,8 @@ namespace JumpWizard.Pages
 
                     this.webClient.DownloadFileCompleted += delegate(object oo, AsyncCompletedEventArgs ee)
                     {
-                        this.BeginInvoke(new MethodInvoker(delegate { OnDownloadComplete(ee, installerPath); }));
+                        if (!ee.Cancelled)
+                            this.BeginInvoke(new MethodInvoker(delegate { OnDownloadComplete(ee, installerPath); }));
                     };
                     this.webClient.DownloadProgressChanged += delegate(object oo, DownloadProgressChangedEventArgs ee)
                     {

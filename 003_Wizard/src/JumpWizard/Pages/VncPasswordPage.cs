@@ -62,6 +62,7 @@ namespace JumpWizard.Pages
          // 
          // passwordLabel
          // 
+         this.passwordLabel.AutoSize = true;
          this.passwordLabel.Location = new System.Drawing.Point( 33, 127 );
          this.passwordLabel.Name = "passwordLabel";
          this.passwordLabel.Size = new System.Drawing.Size( 110, 13 );
@@ -77,6 +78,7 @@ namespace JumpWizard.Pages
          // 
          // confirmLabel
          // 
+         this.confirmLabel.AutoSize = true;
          this.confirmLabel.Location = new System.Drawing.Point( 33, 157 );
          this.confirmLabel.Name = "confirmLabel";
          this.confirmLabel.Size = new System.Drawing.Size( 110, 13 );
