@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
-using JumpNetwork;
 using JumpWinClient.Utility;
 using JumpWinClient.ServerClasses;
 

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using JumpWinClient.Utility;
+using JumpCommon;
 
 namespace JumpWinClient.ConnectionClasses
 {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using JumpWinClient;
 using JumpWinClient.DataProtectionClasses;
+using JumpCommon;
 
 namespace JumpWinClient.ConnectionClasses
 {
@@ -47,6 +48,10 @@ namespace JumpWinClient.ConnectionClasses
                 if (!ProcessInstance.Start())
                 {
                     CloseProcessOnApplicationExit();
+                }
+                else
+                {
+                    UpdateUIOnConnect();
                 }
             }
             catch (InvalidOperationException e)

@@ -93,6 +93,11 @@ namespace JumpWinClient.DataProtectionClasses
             catch (ObjectDisposedException)
             {
             }
+            catch (AggregateException)
+            {
+                // Mono's SslStream wraps the error of a read, such as one on a closed stream.
+                CloseStreams();
+            }
         }
 
         /// <summary>
