@@ -29,7 +29,7 @@ namespace Jumpcord
         public bool VncEnabled { get; set; }
         public int VncPort { get; set; }
 
-        public static string FilePath
+        static string FilePath
         {
             get
             {
