@@ -147,6 +147,35 @@ namespace Tests
         }
 
         [Fact]
+        public void RefusedSignInIsNotSavedAndAutoSignInNeedsRememberedCredentials()
+        {
+            File.Delete(Path.Combine(DataFolder, "Profile Settings"));
+            using (Ui ui = new Ui())
+            {
+                StartupWindow window = new StartupWindow();
+                Assert.True(window.ShouldRunThisInstance());
+                Ui.Find<TextBox>(window, "m_userBox").Text = "demo";
+                Ui.Find<TextBox>(window, "m_passwordBox").Text = "wrong";
+                Ui.Find<CheckBox>(window, "m_rememberBox").Checked = true;
+                Ui.Find<CheckBox>(window, "m_autoSignInBox").Checked = true;
+                Press(window, "m_signInButton");
+                Assert.False(File.Exists(Path.Combine(DataFolder, "Profile Settings")));
+
+                Ui.Find<TextBox>(window, "m_passwordBox").Text = "demo-password";
+                Ui.Find<CheckBox>(window, "m_rememberBox").Checked = false;
+                Press(window, "m_signInButton");
+                Assert.True(Ui.Find<Control>(window, "m_contactList").Visible);
+                window.Hide();
+
+                StartupWindow next = new StartupWindow();
+                Assert.True(next.ShouldRunThisInstance());
+                Assert.False(Ui.Find<Control>(next, "m_contactList").Visible);
+                Assert.Single(ui.Messages);
+                next.Hide();
+            }
+        }
+
+        [Fact]
         public void CredentialsAreKeptOnlyWhenRemembered()
         {
             File.Delete(Path.Combine(DataFolder, "Profile Settings"));

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Resources;
 using System.Windows.Forms;
 using JumpCommon;
@@ -74,6 +75,15 @@ namespace Tests
             return wizard;
         }
 
+        /// <summary>
+        /// Closes the form as its title bar's close box does, through WM_CLOSE.
+        /// </summary>
+        static void PressCloseBox(Form form)
+        {
+            Message close = Message.Create(form.Handle, 0x10, IntPtr.Zero, IntPtr.Zero);
+            typeof(Form).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { close });
+        }
+
         static string StoredPassword()
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\TightVNC\Server"))
@@ -92,9 +102,10 @@ namespace Tests
         {
             WizardForm wizard = new WizardForm();
             WizardPage a = new WizardPage { Name = "a" }, b = new WizardPage { Name = "b" }, c = new WizardPage { Name = "c" };
-            bool skipB = false, keepOpen = true;
+            bool skipB = false;
+            int asked = 0;
             a.WizardNext += (sender, e) => { if (skipB) e.NewPage = "c"; };
-            c.QueryCancel += (sender, e) => e.Cancel = keepOpen;
+            c.QueryCancel += (sender, e) => { asked++; e.Cancel = true; };
             wizard.Pages.Add(a);
             wizard.Pages.Add(b);
             wizard.Pages.Add(c);
@@ -111,12 +122,15 @@ namespace Tests
             Press(wizard, "backButton");
             Assert.Same(a, Shown(wizard));
 
+            // Cancel and the close box ask the page, which keeps the wizard open; Finish does not ask.
             Press(wizard, "nextButton");
             Press(wizard, "cancelButton");
+            PressCloseBox(wizard);
             Assert.False(wizard.IsDisposed);
-            keepOpen = false;
-            Press(wizard, "cancelButton");
+            wizard.SetWizardButtons(WizardButtons.Finish);
+            Press(wizard, "finishButton");
             Assert.True(wizard.IsDisposed);
+            Assert.Equal(2, asked);
         }
 
         [Fact]
@@ -130,7 +144,7 @@ namespace Tests
             string rules = File.ReadAllText(Path.Combine(m_standIns.System32, "firewall-rules.txt"));
             Assert.Contains("name=" + Text("StringViewerFirewallName"), rules);
             Assert.Contains("JumpWinClient.exe", rules);
-            wizard.Close();
+            wizard.Dispose();
         }
 
         [Fact]
@@ -181,7 +195,7 @@ namespace Tests
                 WaitForPage<XmppPage>(wizard);
                 Assert.True(Config().VncEnabled);
                 Assert.Equal(5905, Config().VncPort);
-                wizard.Close();
+                wizard.Dispose();
             }
         }
 
@@ -205,7 +219,7 @@ namespace Tests
             Press(wizard, "nextButton");
             WaitForPage<XmppPage>(wizard);
             Assert.Equal("0124940B11A513F9", StoredPassword());
-            wizard.Close();
+            wizard.Dispose();
 
             // The staging meta names a newer version than the installed server's.
             Environment.SetEnvironmentVariable("JUMPSTAGING", "1");
@@ -214,7 +228,7 @@ namespace Tests
                 wizard = StartWizard();
                 WaitForPage<VncDownloadPage>(wizard);
                 WaitForPage<XmppPage>(wizard);
-                wizard.Close();
+                wizard.Dispose();
             }
             finally
             {
@@ -239,7 +253,7 @@ namespace Tests
                 WizardForm wizard = StartAutomaticInstall();
                 WaitForPage<XmppPage>(wizard);
                 Assert.Equal(new[] { Text("StringDownloadHashErorr") }, ui.Messages);
-                wizard.Close();
+                wizard.Dispose();
 
                 // A failed download, then a failed install, each cancelled.
                 ui.Answer = text => DialogResult.Cancel;
@@ -259,13 +273,39 @@ namespace Tests
                     }
                     Assert.StartsWith(broken == installer ? Text("StringDownloadError") : Text("StringInstallVNCError").Substring(0, 20), ui.Messages.Single());
                     Assert.Equal(Text("StringStatusFinishedCancelled"), Ui.Find<Label>(Shown(wizard), "statusLabel").Text);
-                    wizard.Close();
+                    wizard.Dispose();
                 }
             }
         }
 
         [Fact]
-        public void CancelOnTheDownloadPageAsksAndStopsTheDownload()
+        public void MetaThatDoesNotParseIsADownloadError()
+        {
+            string meta = Path.Combine(m_standIns.Www, "tightvncmeta.json");
+            string goodMeta = File.ReadAllText(meta);
+            m_standIns.Uninstall();
+            File.WriteAllText(meta, "{\"downloadUrl32\":\"\",\"sha132\":\"12\"}");
+            try
+            {
+                using (Ui ui = new Ui())
+                {
+                    ui.Answer = text => ui.Messages.Count == 1 ? DialogResult.Retry : DialogResult.Cancel;
+                    WizardForm wizard = StartAutomaticInstall();
+                    WaitForPage<FinishPage>(wizard);
+                    Assert.Equal(new[] { Text("StringDownloadError"), Text("StringDownloadError") }, ui.Messages);
+                    Assert.Equal(Text("StringStatusFinishedCancelled"), Ui.Find<Label>(Shown(wizard), "statusLabel").Text);
+                    wizard.Dispose();
+                }
+            }
+            finally
+            {
+                File.WriteAllText(meta, goodMeta);
+            }
+            Assert.False(new TightVnc().IsInstalled());
+        }
+
+        [Fact]
+        public void CloseBoxAndCancelOnTheDownloadPageAskAndStopTheDownload()
         {
             m_standIns.Uninstall();
             using (Ui ui = new Ui())
@@ -275,7 +315,7 @@ namespace Tests
                 {
                     WizardForm wizard = StartAutomaticInstall();
                     ui.Answer = text => DialogResult.No;
-                    Press(wizard, "cancelButton");
+                    PressCloseBox(wizard);
                     Assert.False(wizard.IsDisposed);
                     ui.Answer = text => DialogResult.Yes;
                     Press(wizard, "cancelButton");

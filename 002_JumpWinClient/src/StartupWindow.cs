@@ -96,7 +96,7 @@ namespace JumpWinClient
             }
 
             Show();
-            if (m_settings.AutoSignIn)
+            if (m_settings.AutoSignIn && m_settings.RememberCredentials)
             {
                 SignIn();
             }
@@ -111,17 +111,17 @@ namespace JumpWinClient
                 return;
             }
 
-            m_settings.UserName = m_userBox.Text;
-            m_settings.ProtectedPassword = DataProtection.Protect(m_passwordBox.Text);
-            m_settings.RememberCredentials = m_rememberBox.Checked;
-            m_settings.AutoSignIn = m_autoSignInBox.Checked;
-            m_settings.SaveGlobalSettings();
-
             if (!m_xmpp.SignIn(m_userBox.Text, m_passwordBox.Text))
             {
                 MessageBox.Show(this, "Sign in failed: the user name or the password is wrong.", Text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 return;
             }
+
+            m_settings.UserName = m_userBox.Text;
+            m_settings.ProtectedPassword = DataProtection.Protect(m_passwordBox.Text);
+            m_settings.RememberCredentials = m_rememberBox.Checked;
+            m_settings.AutoSignIn = m_autoSignInBox.Checked;
+            m_settings.SaveGlobalSettings();
 
             m_userName = m_userBox.Text;
             m_signInPanel.Visible = false;

@@ -242,7 +242,8 @@ namespace JumpWizard.Pages
 
                     if (this.downloadMetaData == null)
                     {
-                        MethodInvoker mi = new MethodInvoker(delegate() { OnDownloadComplete(e, metaPath); });
+                        AsyncCompletedEventArgs parseError = new AsyncCompletedEventArgs(new InvalidDataException("Download meta does not parse."), false, null);
+                        MethodInvoker mi = new MethodInvoker(delegate() { OnDownloadComplete(parseError, metaPath); });
                         this.BeginInvoke(mi);
                         return;
                     }

@@ -16,6 +16,7 @@ namespace Wizard.UI
 		private List<WizardPage> _pages = new List<WizardPage>();
 		private Stack<WizardPage> _history = new Stack<WizardPage>();
 		private WizardPage _activePage;
+		private bool _finished;
 
 		private EtchedLine etchedLine;
 		private Button backButton;
@@ -140,17 +141,25 @@ namespace Wizard.UI
 
 		private void finishButton_Click(object sender, EventArgs e)
 		{
+			this._finished = true;
 			base.Close();
 		}
 
 		private void cancelButton_Click(object sender, EventArgs e)
 		{
-			CancelEventArgs args = new CancelEventArgs();
-			this._activePage.OnQueryCancel(args);
-			if (!args.Cancel)
+			base.Close();
+		}
+
+		/// <summary>
+		/// Cancel and the close box both ask the page through QueryCancel; Finish does not.
+		/// </summary>
+		protected override void OnFormClosing(FormClosingEventArgs e)
+		{
+			if (!this._finished && this._activePage != null)
 			{
-				base.Close();
+				this._activePage.OnQueryCancel(e);
 			}
+			base.OnFormClosing(e);
 		}
 
 		private void InitializeComponent()
