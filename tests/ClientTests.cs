@@ -190,6 +190,14 @@ namespace Tests
             loaded.LoadGlobalSettings();
             Assert.Equal("", loaded.UserName);
             Assert.Equal("", DataProtection.Unprotect(loaded.ProtectedPassword));
+
+            // A truncated file reads as the defaults.
+            byte[] saved = File.ReadAllBytes(Path.Combine(DataFolder, "Profile Settings"));
+            File.WriteAllBytes(Path.Combine(DataFolder, "Profile Settings"), saved.Take(saved.Length / 2).ToArray());
+            GlobalSettings truncated = new GlobalSettings();
+            truncated.LoadGlobalSettings();
+            Assert.False(truncated.AutoSignIn);
+            Assert.Equal("", truncated.UserName);
         }
 
         [Fact]

@@ -85,16 +85,6 @@ namespace JumpWinClient.ConnectionClasses
                     // UserManualExitEventHandler and raise OnCloseConnection.
                     ProcessInstance.Exited -= UserManualExitEventHandler;
                     ProcessInstance.Kill();
-                    ProcessInstance.Close();
-                    // Clearing the reference makes a second call skip the process and only stop
-                    // the tunnel again.
-                    ProcessInstance = null;
-                }
-
-                // Also runs when the process reference was already cleared by the exit handler.
-                if (m_sslTunnel != null)
-                {
-                    m_sslTunnel.Stop();
                 }
             }
             // Caused by process.Kill();
@@ -112,6 +102,23 @@ namespace JumpWinClient.ConnectionClasses
             catch (InvalidOperationException e)
             {
                 Utility.Logging.Log("The process has already exited. " + e.Message, "CloseProcessOnExit()");
+            }
+            // The handle is closed and the tunnel stopped even when Kill threw.
+            finally
+            {
+                if (ProcessInstance != null)
+                {
+                    ProcessInstance.Close();
+                    // Clearing the reference makes a second call skip the process and only stop
+                    // the tunnel again.
+                    ProcessInstance = null;
+                }
+
+                // Also runs when the process reference was already cleared by the exit handler.
+                if (m_sslTunnel != null)
+                {
+                    m_sslTunnel.Stop();
+                }
             }
         }
 

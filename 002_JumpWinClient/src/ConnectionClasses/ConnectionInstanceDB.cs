@@ -105,14 +105,17 @@ namespace JumpWinClient.ConnectionClasses
         {
             // Jid, tunnel type and host name must all match; the tunnelId text is converted with
             // ReturnTunnelId before comparing.
-            for (int i = 0; i < m_instanceList.Count; ++i)
+            lock (m_instanceList)
             {
-                // If contact is in the list, return the instance
-                if (m_instanceList[i].Contact.Jid == jid
-                    && m_instanceList[i].Contact.TunnelId == ServerContact.ReturnTunnelId(tunnelId)
-                    && m_instanceList[i].Contact.HostName == hostName)
+                for (int i = 0; i < m_instanceList.Count; ++i)
                 {
-                    return m_instanceList[i];
+                    // If contact is in the list, return the instance
+                    if (m_instanceList[i].Contact.Jid == jid
+                        && m_instanceList[i].Contact.TunnelId == ServerContact.ReturnTunnelId(tunnelId)
+                        && m_instanceList[i].Contact.HostName == hostName)
+                    {
+                        return m_instanceList[i];
+                    }
                 }
             }
             // Else return nothing

@@ -13,7 +13,10 @@ namespace JumpWinClient.CustomControls
         protected override void OnPaint(PaintEventArgs e)
         {
             // Draw button during OnPaint
-            e.Graphics.DrawImage(Resources.button_delete,0,0,this.Width,this.Height);
+            using (Image image = Resources.button_delete)
+            {
+                e.Graphics.DrawImage(image,0,0,this.Width,this.Height);
+            }
         }
     }
 }

@@ -76,7 +76,10 @@ namespace JumpWinClient.ServerClasses
                 ServerContact contact = UpdateContactList(jid, info, isOnline);
 
                 //Send to Contact List Bridge to Contact List UI for UI Update
-                OnContactStatusChanged(contact);
+                if (contact != null)
+                {
+                    OnContactStatusChanged(contact);
+                }
             }
             else
             {
@@ -86,8 +89,7 @@ namespace JumpWinClient.ServerClasses
                 {
                     if (xMsg.Jid.Equals(jid))
                     {
-                        // The online path raises OnContactStatusChanged without a null check, so a
-                        // handler must be attached first; that handler gets null when
+                        // A handler must be attached first; the online path raises nothing when
                         // UpdateContactList caught an exception.
                         xMsg.IsOnline = isOnline;
 

@@ -188,6 +188,12 @@ namespace JumpWinClient.Utility
             catch (SerializationException se)
             {
                 Logging.Log("Cannot Read from Global Settings File. Serialization Exception: " + se.Message , "LoadGlobalSettings()");
+
+                // A file that does not read back gets the default values, as if it did not exist.
+                m_globalParameters[c_password] = "";
+                m_globalParameters[c_userName] = "";
+                m_globalParameters[c_rememberCredentials] = "";
+                m_globalParameters[c_autoSignIn] = "False";
             }
             catch (ArgumentNullException nae)
             {
