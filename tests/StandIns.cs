@@ -33,13 +33,14 @@ namespace Tests
             System32 = Path.Combine(State, "SystemRoot", "system32");
             Directory.CreateDirectory(System32);
             Directory.CreateDirectory(Path.Combine(State, "ProgramFiles"));
-            Directory.CreateDirectory(Path.Combine(State, "Temp"));
+            // A temp folder with a space, as user profiles often have.
+            Directory.CreateDirectory(Path.Combine(State, "User Temp"));
             Run("ln", "-s system32 \"" + Path.Combine(State, "SystemRoot", "SYSTEM32") + "\"");
             foreach (string tool in new[] { "msiexec", "sc", "netsh" })
                 File.Copy(Tools, Path.Combine(System32, tool + ".exe"));
             Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(State, "SystemRoot"));
             Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(State, "ProgramFiles"));
-            Environment.SetEnvironmentVariable("TEMP", Path.Combine(State, "Temp") + "/");
+            Environment.SetEnvironmentVariable("TEMP", Path.Combine(State, "User Temp") + "/");
             Environment.SetEnvironmentVariable("JUMPCORD_CONFIG", Path.Combine(State, "SharedConfig.txt"));
             // The client keeps its settings, contacts and log under LocalApplicationData.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(State, "data"));

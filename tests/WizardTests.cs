@@ -151,6 +151,7 @@ namespace Tests
         public void AutomaticInstallSetsUpTheServer()
         {
             m_standIns.Uninstall();
+            File.Delete(new TightVnc().InstallationLogPath);
             using (Ui ui = new Ui())
             {
                 WizardForm wizard = StartWizard();
@@ -173,6 +174,7 @@ namespace Tests
                 Assert.True(Config().VncEnabled);
                 Assert.Equal(port, Config().VncPort);
                 Assert.True(VncTools.BlockingIsVncServerListening(port));
+                Assert.True(File.Exists(new TightVnc().InstallationLogPath));
 
                 Press(wizard, "nextButton");
                 WaitForPage<FinishPage>(wizard);

@@ -204,7 +204,7 @@ namespace JumpCommon
             {
                 FileName = Environment.ExpandEnvironmentVariables("%SystemRoot%\\SYSTEM32\\msiexec.exe"),
                 WindowStyle = ProcessWindowStyle.Hidden,
-                Arguments = string.Format("/i \"{0}\" /quiet /norestart /l {1}", downloadPath, InstallationLogPath),
+                Arguments = string.Format("/i \"{0}\" /quiet /norestart /l \"{1}\"", downloadPath, InstallationLogPath),
             };
         }
 

@@ -114,7 +114,7 @@ namespace JumpWizard.Pages
             {
                 Process process = new Process();
                 process.StartInfo.FileName = "notepad.exe";
-                process.StartInfo.Arguments = this.vncServer.InstallationLogPath;
+                process.StartInfo.Arguments = "\"" + this.vncServer.InstallationLogPath + "\"";
                 try
                 {
                     process.Start();
