@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Resources;
+using System.Threading;
 using System.Windows.Forms;
 using JumpCommon;
 using JumpWizard.Pages;
@@ -188,11 +189,16 @@ namespace Tests
         public void CustomPortIsSavedWhenItIsANumber()
         {
             m_standIns.Uninstall();
-            foreach (string port in new[] { "5905", "five" })
+            using (Ui ui = new Ui())
             {
                 WizardForm wizard = StartWizard();
                 Ui.Find<RadioButton>(wizard, "customRadio").Checked = true;
-                Ui.Find<DomainUpDown>(wizard, "customPortDomain").Text = port;
+                Ui.Find<DomainUpDown>(wizard, "customPortDomain").Text = "five";
+                Press(wizard, "nextButton");
+                Assert.Equal(new[] { Text("StringBadPortMessage") }, ui.Messages);
+                Assert.IsType<VncSetupPage>(Shown(wizard));
+
+                Ui.Find<DomainUpDown>(wizard, "customPortDomain").Text = "5905";
                 Press(wizard, "nextButton");
                 WaitForPage<XmppPage>(wizard);
                 Assert.True(Config().VncEnabled);
@@ -209,6 +215,16 @@ namespace Tests
             TightVnc vnc = new TightVnc();
             int port = Win32API.GetFreeTcpPort(5910, 10);
             vnc.SetServerPort(port);
+
+            // Closed while the found server's meta is still downloading: nothing is left to do.
+            m_standIns.PauseDownloadServer(true);
+            WizardForm closed = new WizardForm();
+            closed.Pages.Add(new VncSetupPage());
+            closed.Show();
+            Ui.WaitFor(() => Ui.Find<Label>(closed, "statusLabel").Text == Text("StringStatusFoundVncServerFormatString"));
+            closed.Dispose();
+            m_standIns.PauseDownloadServer(false);
+            Thread.Sleep(2000);
 
             WizardForm wizard = StartWizard();
             WaitForPage<VncPasswordPage>(wizard);
@@ -277,6 +293,23 @@ namespace Tests
                     Assert.Equal(Text("StringStatusFinishedCancelled"), Ui.Find<Label>(Shown(wizard), "statusLabel").Text);
                     wizard.Dispose();
                 }
+
+                // The shared config cannot be saved after the install (a folder in its place).
+                m_standIns.Uninstall();
+                ui.Messages.Clear();
+                string config = Path.Combine(m_standIns.State, "SharedConfig.txt");
+                Directory.CreateDirectory(config);
+                try
+                {
+                    wizard = StartAutomaticInstall();
+                    WaitForPage<FinishPage>(wizard);
+                }
+                finally
+                {
+                    Directory.Delete(config);
+                }
+                Assert.StartsWith(Text("StringInstallVNCError").Substring(0, 20), ui.Messages.Single());
+                wizard.Dispose();
             }
         }
 

@@ -188,26 +188,34 @@ namespace JumpWizard.Pages
                 this.BeginInvoke(new MethodInvoker(delegate { OnInstallError(e); }));
                 return;
             }
-            this.vncServer.DoPostInstallTasks();
-            
-            this.BeginInvoke(new MethodInvoker(delegate() { OnInstallDone(filePath); }));
-
-
-            /*** CONFIGURE ***/
-            if (this.passwordPage is VncPasswordPage)
+            try
             {
-                vncServer.SetPassword(this.passwordPage.Password);
+                this.vncServer.DoPostInstallTasks();
+            
+                this.BeginInvoke(new MethodInvoker(delegate() { OnInstallDone(filePath); }));
+
+
+                /*** CONFIGURE ***/
+                if (this.passwordPage is VncPasswordPage)
+                {
+                    vncServer.SetPassword(this.passwordPage.Password);
+                }
+                this.vncServer.ConfigureServer();
+
+                int freePort = JumpCommon.Win32API.GetFreeTcpPort(5900, 7);
+                if (freePort > 0) { 
+                    this.vncServer.SetServerPort(freePort);
+                }
+
+
+                /*** VERIFY  ***/
+                VncSetupPage.EnableVncAndSetLoopbackPort( this.vncServer.GetServerPort() );
             }
-            this.vncServer.ConfigureServer();
-
-            int freePort = JumpCommon.Win32API.GetFreeTcpPort(5900, 7);
-            if (freePort > 0) { 
-                this.vncServer.SetServerPort(freePort);
+            catch (Exception e)
+            {
+                this.BeginInvoke(new MethodInvoker(delegate { OnInstallError(e); }));
+                return;
             }
-
-
-            /*** VERIFY  ***/
-            VncSetupPage.EnableVncAndSetLoopbackPort( this.vncServer.GetServerPort() );
             
             /* END */
             this.BeginInvoke(new MethodInvoker(delegate() { OnConfigDone(); }));
@@ -239,6 +247,7 @@ namespace JumpWizard.Pages
                 else
                 {
                     this.downloadMetaData = this.vncServer.ParseDownloadMeta(File.ReadAllBytes(metaPath));
+                    File.Delete(metaPath);
 
                     if (this.downloadMetaData == null)
                     {

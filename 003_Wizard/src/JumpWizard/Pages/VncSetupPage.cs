@@ -318,11 +318,14 @@ namespace JumpWizard.Pages
                   }
 
                   // we're done guarateeing, show next button
-                  this.BeginInvoke( ( MethodInvoker ) delegate()
+                  if ( !this.IsDisposed )
                   {
-                     SetWizardButtons( WizardButtons.Next );
-                     GetWizard().PressButton( WizardButtons.Next );
-                  } );
+                     this.BeginInvoke( ( MethodInvoker ) delegate()
+                     {
+                        SetWizardButtons( WizardButtons.Next );
+                        GetWizard().PressButton( WizardButtons.Next );
+                     } );
+                  }
                };
             }
 
@@ -410,6 +413,10 @@ namespace JumpWizard.Pages
             }
             catch ( FormatException )
             {
+               // Not a number: nothing is saved and the page stays for another try.
+               MessageBox.Show( GetWizard(), Properties.Resources.StringBadPortMessage, Properties.Resources.StringTitle, MessageBoxButtons.OK, MessageBoxIcon.Exclamation );
+               e.Cancel = true;
+               return;
             }
 
             nextPage = new XmppPage();
