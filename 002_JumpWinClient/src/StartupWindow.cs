@@ -57,10 +57,7 @@ namespace JumpWinClient
             m_contactDB.OnDBInitialized += OnDBInitialized;
             m_contactDB.OnContactStatusChanged += delegate(ServerContact contact)
             {
-                if (contact != null)
-                {
-                    UpdateContactItem(contact, FindSession(contact) != null);
-                }
+                UpdateContactItem(contact, FindSession(contact) != null);
             };
             m_connectionDB.UpdateUIOnConnectionStatusChange += delegate(ServerContact contact, bool isRunning)
             {
