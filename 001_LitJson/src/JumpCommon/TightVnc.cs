@@ -121,7 +121,7 @@ namespace JumpCommon
 
             try
             {
-                meta = (TightVncDownloadMetaData)JsonMapper.ToObject<TightVncDownloadMetaData>(Encoding.UTF8.GetString(data));
+                meta = JsonMapper.ToObject<TightVncDownloadMetaData>(Encoding.UTF8.GetString(data));
                 // A SHA-1 digest is 20 bytes, so each hash must be 40 hex digits. Empty URLs are
                 // rejected here, and malformed ones throw in the Uri constructors below. Either
                 // case, or bad JSON, makes the result null.
