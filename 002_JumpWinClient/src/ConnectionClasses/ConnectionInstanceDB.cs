@@ -66,9 +66,9 @@ namespace JumpWinClient.ConnectionClasses
 
         private void CleanUpConnection(ConnectionInstance instance)
         {
-            // The handle passes through UInt32 to int; in the default unchecked context, handles
+            // The handle is cast to int; in the default unchecked context, handles
             // above int.MaxValue become negative, e.g. 0x80000000 gives -2147483648.
-            m_xmpp.DestroyTunnel((int)(UInt32)instance.TunnnelHandle);
+            m_xmpp.DestroyTunnel((int)instance.TunnnelHandle);
 
             // Call function to change button to "Connect"
             UpdateUIOnConnectionStatusChange(instance.Contact, false);
@@ -94,7 +94,7 @@ namespace JumpWinClient.ConnectionClasses
                     // This path raises no UI status event; the process and tunnel are closed
                     // directly.
                     currentInstance.CloseProcessOnApplicationExit();
-                    m_xmpp.DestroyTunnel((int)(UInt32)(currentInstance.TunnnelHandle));
+                    m_xmpp.DestroyTunnel((int)currentInstance.TunnnelHandle);
                     m_instanceList.Remove(currentInstance);
                 }
             }
