@@ -38,13 +38,13 @@ namespace JumpWinClient
             // Get the assembly location of this assembly
             // Remove the base file name
             // Concat the path with the desired executable
-            String assembly = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            String assemblyFolder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
 
             try
             {
                 // Uses the entry assembly's folder. Any failure, such as a missing updater, is
                 // ignored so startup never fails.
-                Process.Start(assembly + "\\JumpViewerUpdater.exe" , "/silent");
+                Process.Start(assemblyFolder + "\\JumpViewerUpdater.exe" , "/silent");
             }
             catch (System.Exception)
             {

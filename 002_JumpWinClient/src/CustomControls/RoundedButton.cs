@@ -138,8 +138,8 @@ namespace JumpWinClient.CustomControls
                             int alpha = 255;
                             // The gradient runs from opaque white at the center of the bounds to
                             // fully transparent at the edge.
-                            RectangleF rectFArray1 = gp1.GetBounds();
-                            PointF point = new PointF((rectFArray1.Left + rectFArray1.Right) / 2, (rectFArray1.Top + rectFArray1.Bottom) / 2);
+                            RectangleF bounds = gp1.GetBounds();
+                            PointF point = new PointF((bounds.Left + bounds.Right) / 2, (bounds.Top + bounds.Bottom) / 2);
                             brush.CenterPoint = point;
                             brush.CenterColor = Color.FromArgb(alpha, Color.White);
                             Color[] colors = { Color.FromArgb(0, Color.LightSteelBlue) };
@@ -229,8 +229,7 @@ namespace JumpWinClient.CustomControls
             // least twice the radius, or the corner arcs overlap.
             GraphicsPath path = new GraphicsPath();
 
-            // Left edge of the rectangle.
-            int length = rectangle.Left;
+            int left = rectangle.Left;
             int top = rectangle.Top;
             int width = rectangle.Width;
             int height = rectangle.Height;
@@ -239,29 +238,29 @@ namespace JumpWinClient.CustomControls
             // box.
             int radDiameter = radius << 1;
 
-            // 180, length to top left corner, 90 due to roundness of shape,
-            path.AddArc(length, top, radDiameter, radDiameter, 180, 90);
+            // top left corner, a quarter arc from 180 degrees
+            path.AddArc(left, top, radDiameter, radDiameter, 180, 90);
 
             // upper line
-            path.AddLine(length + radius, top, length + width - radius, top);
+            path.AddLine(left + radius, top, left + width - radius, top);
 
             // upper top corner right
-            path.AddArc(length + width - radDiameter, top, radDiameter, radDiameter, 270, 90);
+            path.AddArc(left + width - radDiameter, top, radDiameter, radDiameter, 270, 90);
 
             //right line
-            path.AddLine(length + width, top + radius, length + width, top + height - radius);
+            path.AddLine(left + width, top + radius, left + width, top + height - radius);
 
             //bottom right corner
-            path.AddArc(length + width - radDiameter, top + height - radDiameter, radDiameter, radDiameter, 0, 90);
+            path.AddArc(left + width - radDiameter, top + height - radDiameter, radDiameter, radDiameter, 0, 90);
 
             // lower line
-            path.AddLine(length + width - radius, top + height, length + radius, top + height);
+            path.AddLine(left + width - radius, top + height, left + radius, top + height);
 
             // bottom left corner
-            path.AddArc(length, top + height - radDiameter, radDiameter, radDiameter, 90, 90);
+            path.AddArc(left, top + height - radDiameter, radDiameter, radDiameter, 90, 90);
 
             //left line
-            path.AddLine(length, top + height - radius, length, top + radius);
+            path.AddLine(left, top + height - radius, left, top + radius);
 
             // Ends Figure
             path.CloseFigure();

@@ -228,22 +228,22 @@ namespace JumpWinClient.ServerClasses
         {
             ServerContact contact = new ServerContact();
 
-            foreach (string kvp in info.Keys)
+            foreach (string key in info.Keys)
             {
                 // Keys are upper-cased before comparison, so "name" and "Name" both match; the
                 // constants must stay uppercase. Keys that match none of the constants are
                 // ignored, and fields with no key stay null.
-                if (kvp.ToUpper().Equals(c_host))
+                if (key.ToUpper().Equals(c_host))
                 {
-                    contact.HostName = info[kvp];
+                    contact.HostName = info[key];
                 }
-                else if (kvp.ToUpper().Equals(c_tunnelId))
+                else if (key.ToUpper().Equals(c_tunnelId))
                 {
-                    contact.SetTunnelIdValue(info[kvp]);
+                    contact.SetTunnelIdValue(info[key]);
                 }
-                else if (kvp.ToUpper().Equals(c_certSha1))
+                else if (key.ToUpper().Equals(c_certSha1))
                 {
-                    contact.CertSha1 = info[kvp];
+                    contact.CertSha1 = info[key];
                 }
             }
 

@@ -48,7 +48,7 @@ namespace JumpWinClient.ServerClasses
         /// <summary>
         /// Path of the user's folder.
         /// </summary>
-        private string c_pathOfUserFolder = @Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Jump Desktop\User Contacts\";
+        private string c_pathOfUserFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Jump Desktop\User Contacts\";
 
         /// <summary>
         /// Session Constructor for initializing the contact database.
@@ -85,16 +85,16 @@ namespace JumpWinClient.ServerClasses
             {
                 // Going offline updates every entry with this JID, one per host name and tunnel
                 // pair. An unknown JID changes nothing and raises no event.
-                foreach (ServerContact xMsg in m_serverContactsList)
+                foreach (ServerContact sc in m_serverContactsList)
                 {
-                    if (xMsg.Jid.Equals(jid))
+                    if (sc.Jid.Equals(jid))
                     {
                         // A handler must be attached first; the online path raises nothing when
                         // UpdateContactList caught an exception.
-                        xMsg.IsOnline = isOnline;
+                        sc.IsOnline = isOnline;
 
                         //Send to Contact List Bridge to Contact List UI for UI Update
-                        OnContactStatusChanged(xMsg);
+                        OnContactStatusChanged(sc);
                     }
                 }
             }
@@ -275,7 +275,6 @@ namespace JumpWinClient.ServerClasses
         public void SaveContactstoFile(string filename)
         {
             Stream userFile = null;
-            Dictionary<string, string> deviceContactInfo = new Dictionary<string, string>();
 
             try
             {
