@@ -160,8 +160,7 @@ namespace JumpWizard.Pages
             {
                 if (requiredHash[index] != actualHash[index])
                 {
-                    MethodInvoker methodInvoker = new MethodInvoker(delegate() { OnHashError(); });
-                    this.BeginInvoke(methodInvoker);
+                    this.BeginInvoke(new MethodInvoker(delegate() { OnHashError(); }));
                     return;
                 }
             }
@@ -241,8 +240,7 @@ namespace JumpWizard.Pages
                     return;
                 if (e.Error != null)
                 {
-                    MethodInvoker mi = new MethodInvoker(delegate() { OnDownloadComplete(e, metaPath); });
-                    this.BeginInvoke(mi);
+                    this.BeginInvoke(new MethodInvoker(delegate() { OnDownloadComplete(e, metaPath); }));
                 }
                 else
                 {
@@ -252,8 +250,7 @@ namespace JumpWizard.Pages
                     if (this.downloadMetaData == null)
                     {
                         AsyncCompletedEventArgs parseError = new AsyncCompletedEventArgs(new InvalidDataException("Download meta does not parse."), false, null);
-                        MethodInvoker mi = new MethodInvoker(delegate() { OnDownloadComplete(parseError, metaPath); });
-                        this.BeginInvoke(mi);
+                        this.BeginInvoke(new MethodInvoker(delegate() { OnDownloadComplete(parseError, metaPath); }));
                         return;
                     }
 

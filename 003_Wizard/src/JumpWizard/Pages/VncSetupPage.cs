@@ -273,8 +273,6 @@ namespace JumpWizard.Pages
       #region keeping the UI in sync
       private void ScanForTightVncServerDone()
       {
-         ThreadStart downloadMeta = null;
-
          if ( mTightVncListeningPort < 0 )
          {
             // no running server found, present the install options
@@ -291,43 +289,40 @@ namespace JumpWizard.Pages
             statusLabel.Text = String.Format( Properties.Resources.StringStatusFoundVncServerFormatString );
 
             // lets proceed automatically, after a 3 seconds delay
-            if ( downloadMeta == null )
+            ThreadStart downloadMeta = delegate()
             {
-               downloadMeta = delegate()
+               DateTime downloadMetaBegin = DateTime.Now;
+
+               // sync get the meta data by downloading from url
+               try
                {
-                  DateTime downloadMetaBegin = DateTime.Now;
+                  // Any download or parse failure leaves mDownloadMeta null, and the Next
+                  // handler then skips the update check.
+                  mDownloadMeta = mTightVnc.ParseDownloadMeta( new System.Net.WebClient().DownloadData( mTightVnc.DownloadMetaUrl ) );
+               }
+               catch ( Exception )
+               {
+               }
 
-                  // sync get the meta data by downloading from url
-                  try
-                  {
-                     // Any download or parse failure leaves mDownloadMeta null, and the Next
-                     // handler then skips the update check.
-                     mDownloadMeta = mTightVnc.ParseDownloadMeta( new System.Net.WebClient().DownloadData( mTightVnc.DownloadMetaUrl ) );
-                  }
-                  catch ( Exception )
-                  {
-                  }
+               // guarantee at least 3 seconds of download time
+               double downloadMetaSeconds = DateTime.Now.Subtract( downloadMetaBegin ).TotalSeconds;
+               // Pads the whole step to at least 3 seconds; a fetch taking 1.2 s sleeps 1800
+               // ms, and one over 3 s sleeps not at all.
+               if ( downloadMetaSeconds < 3.0 )
+               {
+                  Thread.Sleep( (int) ( ( 3.0 - downloadMetaSeconds ) * 1000.0 ) );
+               }
 
-                  // guarantee at least 3 seconds of download time
-                  double downloadMetaSeconds = DateTime.Now.Subtract( downloadMetaBegin ).TotalSeconds;
-                  // Pads the whole step to at least 3 seconds; a fetch taking 1.2 s sleeps 1800
-                  // ms, and one over 3 s sleeps not at all.
-                  if ( downloadMetaSeconds < 3.0 )
+               // we're done guarateeing, show next button
+               if ( !this.IsDisposed )
+               {
+                  this.BeginInvoke( ( MethodInvoker ) delegate()
                   {
-                     Thread.Sleep( (int) ( ( 3.0 - downloadMetaSeconds ) * 1000.0 ) );
-                  }
-
-                  // we're done guarateeing, show next button
-                  if ( !this.IsDisposed )
-                  {
-                     this.BeginInvoke( ( MethodInvoker ) delegate()
-                     {
-                        SetWizardButtons( WizardButtons.Next );
-                        GetWizard().PressButton( WizardButtons.Next );
-                     } );
-                  }
-               };
-            }
+                     SetWizardButtons( WizardButtons.Next );
+                     GetWizard().PressButton( WizardButtons.Next );
+                  } );
+               }
+            };
 
             // A new thread runs per call, keeping the 3 second wait off the UI thread.
             new Thread(downloadMeta).Start();
@@ -490,8 +485,6 @@ namespace JumpWizard.Pages
       /// </summary>
       private void IsTightVncAvailable()
       {
-         MethodInvoker onVncStatusDone = null;
-
          if (mTightVnc.IsInstalled())
          {
              if (!Win32API.IsServiceRunning(mTightVnc.ServiceName))
@@ -526,15 +519,7 @@ namespace JumpWizard.Pages
          // The page may be closed during the waits; BeginInvoke on a disposed control would throw.
          if (!this.IsDisposed)
          {
-             if ( onVncStatusDone == null )
-             {
-                onVncStatusDone = delegate()
-                {
-                   ScanForTightVncServerDone();
-                };
-             }
-
-             this.BeginInvoke( onVncStatusDone );
+             this.BeginInvoke( new MethodInvoker( ScanForTightVncServerDone ) );
          }
       }
       #endregion
